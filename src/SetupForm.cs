@@ -375,10 +375,9 @@ namespace TraxInstaller
                 float pulse = (float)((Math.Sin(glowPhase * 2) + 1) / 2);
                 // pulse runs from 0 to 1. At fillW 480 and pulse 0.5, headX = 50 + 240 - 15 = 275.
                 int headX = barX + (int)(fillW * pulse) - 15;
-                // The highlight is drawn only while it starts inside the fill and ends at least 20
-                // px before the fill's right edge minus its width. Otherwise it would spill past
-                // the filled part.
-                if (headX >= barX && headX < barX + fillW - 20)
+                // The highlight is drawn only while it starts inside the fill and its 30 px width
+                // ends before the fill's right edge. Otherwise it would spill past the filled part.
+                if (headX >= barX && headX < barX + fillW - 30)
                 {
                     using (LinearGradientBrush headGrad = new LinearGradientBrush(
                         new Rectangle(headX, barY, 30, barH),
