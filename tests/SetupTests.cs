@@ -78,13 +78,14 @@ namespace TraxInstaller.Tests
         }
 
         /// <summary>
-        /// Waits for the setup window and gives its position on the screen.
+        /// Waits for the setup window and gives its position on the screen and its size.
         /// </summary>
-        private static (int X, int Y) WindowPosition()
+        private static (int X, int Y, int Width, int Height) WindowGeometry()
         {
             string window = XDoTool("search --sync --onlyvisible --limit 1 --name \"^Trax Browser Setup$\"").Trim();
-            Match position = Regex.Match(XDoTool("getwindowgeometry " + window), @"Position: (\d+),(\d+)");
-            return (int.Parse(position.Groups[1].Value), int.Parse(position.Groups[2].Value));
+            Match geometry = Regex.Match(XDoTool("getwindowgeometry " + window), @"Position: (\d+),(\d+).*\n.*Geometry: (\d+)x(\d+)");
+            int[] n = Enumerable.Range(1, 4).Select(i => int.Parse(geometry.Groups[i].Value)).ToArray();
+            return (n[0], n[1], n[2], n[3]);
         }
 
         /// <summary>
@@ -94,6 +95,19 @@ namespace TraxInstaller.Tests
         {
             string file = Path.Combine(new[] { home, ".mono", "registry", "CurrentUser" }.Concat(key.ToLowerInvariant().Split('\\')).Append("values.xml").ToArray());
             return XDocument.Load(file).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name)?.Value;
+        }
+
+        [Fact]
+        public void ShowsTheWindowCentred()
+        {
+            using (Process installer = StartInstaller())
+            {
+                (int x, int y, int width, int height) = WindowGeometry();
+                int[] screen = XDoTool("getdisplaygeometry").Split(' ').Select(int.Parse).ToArray();
+                Assert.Equal((580, 400), (width, height));
+                Assert.Equal(((screen[0] - 580) / 2, (screen[1] - 400) / 2), (x, y));
+                AssertExitsBy(installer, 60);
+            }
         }
 
         [Fact]
@@ -172,7 +186,7 @@ namespace TraxInstaller.Tests
             LayBuild();
             using (Process installer = StartInstaller())
             {
-                (int x, int y) = WindowPosition();
+                (int x, int y, _, _) = WindowGeometry();
                 XDoTool($"mousemove {x + 558} {y + 20} click 1");
                 // The whole sequence takes more than four seconds; the click ends it well before.
                 AssertExitsBy(installer, 3);
@@ -187,10 +201,10 @@ namespace TraxInstaller.Tests
             LayBuild();
             using (Process installer = StartInstaller())
             {
-                (int x, int y) = WindowPosition();
+                (int x, int y, _, _) = WindowGeometry();
                 XDoTool($"mousemove {x + 100} {y + 100} mousedown 1 mousemove {x + 130} {y + 115} mousemove {x + 160} {y + 130} mouseup 1");
                 Thread.Sleep(300);
-                Assert.Equal((x + 60, y + 30), WindowPosition());
+                Assert.Equal((x + 60, y + 30, 580, 400), WindowGeometry());
                 AssertExitsBy(installer, 60);
             }
         }
