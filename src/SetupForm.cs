@@ -127,16 +127,23 @@ namespace TraxInstaller
             {
                 if (!Directory.Exists(installDir)) Directory.CreateDirectory(installDir);
 
-                // Copy packaged electron app from the build output folder
-                string sourceBuildDir = @"C:\Users\builder\.gemini\antigravity-ide\scratch\trax\out\Trax-win32-x64";
+                // Copy packaged electron app from the folder that ships beside the installer
+                string sourceBuildDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Trax-win32-x64");
                 // Files are copied only when Trax.exe is absent, so an existing install is left as
-                // it is. Any exception here is swallowed and the sequence carries on.
+                // it is.
                 if (Directory.Exists(sourceBuildDir) && !File.Exists(traxExe))
                 {
                     CopyDirectory(sourceBuildDir, installDir);
                 }
             }
-            catch { /* skip if requires permissions or missing source */ }
+            catch (Exception ex)
+            {
+                // A failed copy leaves a partial install, so the sequence stops here: the error
+                // stays on screen until the close dot is clicked, and nothing is registered or
+                // launched.
+                SetStep(targetProgress, "Trax Browser could not be installed.", ex.Message);
+                return;
+            }
             Thread.Sleep(900);
 
             // Step 4: Protocol registration

@@ -16,7 +16,7 @@ namespace TraxInstaller.Tests
     /// </summary>
     public class SetupTests : IDisposable
     {
-        private const string SourceBuildDir = @"C:\Users\builder\.gemini\antigravity-ide\scratch\trax\out\Trax-win32-x64";
+        private const string SourceBuildDir = "Trax-win32-x64";
         private static readonly string BinDir = AppContext.BaseDirectory.TrimEnd('/');
         private static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(BinDir));
         private static readonly string Root = Path.GetFullPath(Path.Combine(BinDir, "..", "..", "..", ".."));
@@ -32,26 +32,37 @@ namespace TraxInstaller.Tests
             Directory.Delete(work, true);
         }
 
+        private static void CopyOutput(string project, string folder)
+        {
+            foreach (string file in Directory.GetFiles(Path.Combine(Root, project, "bin", Configuration, "net48")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+        }
+
         /// <summary>
-        /// Lays the stand-in's build output where sourceBuildDir points, as the start does.
+        /// Lays the stand-in's build output where sourceBuildDir points, beside the installer, as
+        /// the start does.
         /// </summary>
         private string LayBuild()
         {
             string build = Path.Combine(work, SourceBuildDir);
             Directory.CreateDirectory(Path.Combine(build, "resources"));
-            foreach (string file in Directory.GetFiles(Path.Combine(Root, "stubs", "bin", Configuration, "net48")))
-            {
-                File.Copy(file, Path.Combine(build, Path.GetFileName(file)));
-            }
+            CopyOutput("stubs", build);
             File.WriteAllText(Path.Combine(build, "resources", "app.txt"), "Stand-in resources.");
             return build;
         }
 
+        /// <summary>
+        /// Starts a copy of the installer in the work folder from another folder, HOME, so that
+        /// only the installer's own folder leads it to the build.
+        /// </summary>
         private Process StartInstaller()
         {
-            var info = new ProcessStartInfo("mono", Path.Combine(Root, "src", "bin", Configuration, "net48", "TraxInstaller.exe"))
+            CopyOutput("src", work);
+            var info = new ProcessStartInfo("mono", Path.Combine(work, "TraxInstaller.exe"))
             {
-                WorkingDirectory = work,
+                WorkingDirectory = home,
                 UseShellExecute = false,
             };
             info.Environment["HOME"] = home;
