@@ -181,13 +181,13 @@ namespace TraxInstaller
                 // every level, so all folders exist before any file is copied.
                 Directory.CreateDirectory(dirPath.Replace(source, destination));
             }
-            foreach (string newPath in Directory.GetFiles(source, "*.*", SearchOption.AllDirectories))
+            foreach (string filePath in Directory.GetFiles(source, "*.*", SearchOption.AllDirectories))
             {
-                string target = newPath.Replace(source, destination);
+                string target = filePath.Replace(source, destination);
                 // Skip files that already exist with the same size
-                if (!File.Exists(target) || new FileInfo(target).Length != new FileInfo(newPath).Length)
+                if (!File.Exists(target) || new FileInfo(target).Length != new FileInfo(filePath).Length)
                 {
-                    File.Copy(newPath, target, true);
+                    File.Copy(filePath, target, true);
                 }
             }
         }
