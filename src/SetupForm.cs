@@ -306,14 +306,14 @@ namespace TraxInstaller
 
             // Draw logo Icon: stylized cursor with motion tail
             int logoSize = 56;
-            int cx = Width / 2 - logoSize / 2;
-            int cy = 48;
+            int logoX = Width / 2 - logoSize / 2;
+            int logoY = 48;
 
             using (Pen blueStroke = new Pen(Color.FromArgb(67, 217, 255), 3.5f))
             {
                 blueStroke.StartCap = LineCap.Round;
                 blueStroke.EndCap = LineCap.Round;
-                g.DrawArc(blueStroke, cx, cy, logoSize, logoSize, 135, 180);
+                g.DrawArc(blueStroke, logoX, logoY, logoSize, logoSize, 135, 180);
             }
             using (Pen violetStroke = new Pen(Color.FromArgb(124, 92, 255), 3.5f))
             {
@@ -321,12 +321,12 @@ namespace TraxInstaller
                 violetStroke.EndCap = LineCap.Round;
                 // Inset by 8 on each side, the 40 px inner arc is concentric with the 56 px outer
                 // one, and its 315° start mirrors the outer 135°.
-                g.DrawArc(violetStroke, cx + 8, cy + 8, logoSize - 16, logoSize - 16, 315, 180);
+                g.DrawArc(violetStroke, logoX + 8, logoY + 8, logoSize - 16, logoSize - 16, 315, 180);
             }
             using (SolidBrush dotBrush = new SolidBrush(Color.White))
             {
                 // The 8 px dot spans 24 to 32, centring on 28, half of logoSize.
-                g.FillEllipse(dotBrush, cx + 24, cy + 24, 8, 8);
+                g.FillEllipse(dotBrush, logoX + 24, logoY + 24, 8, 8);
             }
 
             // Draw Trax Text Title
@@ -335,7 +335,7 @@ namespace TraxInstaller
             {
                 string title = "TRAX BROWSER";
                 SizeF size = g.MeasureString(title, titleFont);
-                g.DrawString(title, titleFont, titleBrush, (Width - size.Width) / 2, cy + 70);
+                g.DrawString(title, titleFont, titleBrush, (Width - size.Width) / 2, logoY + 70);
             }
 
             // Subtitle
@@ -344,13 +344,13 @@ namespace TraxInstaller
             {
                 string sub = "CINEMATIC DESKTOP SETUP • WINDOWS 10 / 11";
                 SizeF size = g.MeasureString(sub, subFont);
-                g.DrawString(sub, subFont, subBrush, (Width - size.Width) / 2, cy + 112);
+                g.DrawString(sub, subFont, subBrush, (Width - size.Width) / 2, logoY + 112);
             }
 
             // Draw progress bar track
             int barX = 50;
             // With the 580 px form, the bar is 480 px wide starting at x = 50.
-            int barY = cy + 160;
+            int barY = logoY + 160;
             int barW = Width - 100;
             int barH = 8;
 
